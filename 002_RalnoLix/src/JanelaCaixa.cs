@@ -51,9 +51,9 @@ namespace RalnoLix
                     int caixaId = 0;
                     try
                     {
-                        // The action is selected by the "aleph" field. The same endpoint handles
+                        // The action is selected by the "acao" field. The same endpoint handles
                         // abrir, suprimento, sangria and fechar.
-                        var resp = ApiEvledor.Requisitar("POST", "/api/pdv/app/caixa", new { aleph = "abrir", empresaId = sessao.EmpresaId, pcNome = Environment.MachineName, versao = "1.2.0", fundoTroco = fundo }, sessao.AccessToken, sessao.EmpresaId);
+                        var resp = ApiEvledor.Requisitar("POST", "/api/pdv/app/caixa", new { acao = "abrir", empresaId = sessao.EmpresaId, pcNome = Environment.MachineName, versao = "1.2.0", fundoTroco = fundo }, sessao.AccessToken, sessao.EmpresaId);
                         var c = ApiEvledor.Mapa(resp, "caixa");
                         if (c != null) caixaId = ApiEvledor.Int(c, "id");
                     }
@@ -114,7 +114,7 @@ namespace RalnoLix
                         // The local total is increased even if the request throws. `atual` is the
                         // same object assigned to TurnoAtualizado in the constructor, so the
                         // caller sees the change through that property.
-                        try { ApiEvledor.Requisitar("POST", "/api/pdv/app/caixa", new { aleph = "suprimento", empresaId = sessao.EmpresaId, caixaId = atual.CaixaId > 0 ? (int?)atual.CaixaId : null, valor = v }, sessao.AccessToken, sessao.EmpresaId); } catch { }
+                        try { ApiEvledor.Requisitar("POST", "/api/pdv/app/caixa", new { acao = "suprimento", empresaId = sessao.EmpresaId, caixaId = atual.CaixaId > 0 ? (int?)atual.CaixaId : null, valor = v }, sessao.AccessToken, sessao.EmpresaId); } catch { }
                         // SaldoAtual is not recalculated here. The summary box is built once, so
                         // this dialog closes after each movement rather than refreshing it.
                         atual.TotalSuprimentos += v;
@@ -131,7 +131,7 @@ namespace RalnoLix
                         // This mirrors the supply case with "sangria": the same validation, the
                         // same null caixaId when it is 0, and the local total is still updated if
                         // the call throws.
-                        try { ApiEvledor.Requisitar("POST", "/api/pdv/app/caixa", new { aleph = "sangria", empresaId = sessao.EmpresaId, caixaId = atual.CaixaId > 0 ? (int?)atual.CaixaId : null, valor = v }, sessao.AccessToken, sessao.EmpresaId); } catch { }
+                        try { ApiEvledor.Requisitar("POST", "/api/pdv/app/caixa", new { acao = "sangria", empresaId = sessao.EmpresaId, caixaId = atual.CaixaId > 0 ? (int?)atual.CaixaId : null, valor = v }, sessao.AccessToken, sessao.EmpresaId); } catch { }
                         atual.TotalSangrias += v;
                         DialogResult = true; Close();
                     }
@@ -153,7 +153,7 @@ namespace RalnoLix
                     // changing the shift.
                     var r = MessageBox.Show(this, "Fechar turno com saldo " + DesignSystem.Moeda(atual.SaldoAtual) + "?", "Fechar caixa", MessageBoxButton.YesNo);
                     if (r != MessageBoxResult.Yes) return;
-                    try { ApiEvledor.Requisitar("POST", "/api/pdv/app/caixa", new { aleph = "fechar", empresaId = sessao.EmpresaId, caixaId = atual.CaixaId > 0 ? (int?)atual.CaixaId : null }, sessao.AccessToken, sessao.EmpresaId); } catch { }
+                    try { ApiEvledor.Requisitar("POST", "/api/pdv/app/caixa", new { acao = "fechar", empresaId = sessao.EmpresaId, caixaId = atual.CaixaId > 0 ? (int?)atual.CaixaId : null }, sessao.AccessToken, sessao.EmpresaId); } catch { }
                     // A fresh closed shift replaces the old one, so all totals and the CaixaId are
                     // discarded locally, whatever the outcome of the request.
                     TurnoAtualizado = new TurnoLocal { Aberto = false };

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.IO;
 using System.IO.Ports;
+using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Linq;
@@ -358,5 +359,388 @@ namespace RalnoLix
         }
 
         private void MostrarErro(string msg) { _txtErro.Text = msg; _boxErro.Visibility = Visibility.Visible; }
+    }
+
+    // ================= INICIO =================
+
+    internal static class Program
+    {
+        [STAThread]
+        private static void Main()
+        {
+            // The application only ends when told to, so closing the login or the sale window
+            // in between does not shut it down; "Sair" brings the login back.
+            var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+            app.Resources.MergedDictionaries.Add(DesignSystem.CriarEstilos());
+            while (true)
+            {
+                var login = new JanelaLogin();
+                if (login.ShowDialog() != true) break;
+                var pdv = new JanelaPdv(login.Sessao);
+                pdv.ShowDialog();
+                if (!pdv.TrocarOperador) break;
+            }
+            app.Shutdown();
+        }
+    }
+
+    // ================= SESSAO, CONFIGURACAO E TURNO =================
+
+    internal class SessaoPdv
+    {
+        public string AccessToken { get; set; }
+        public string Operador { get; set; }
+        public string Email { get; set; }
+        public string Organizacao { get; set; }
+        public int EmpresaId { get; set; }
+        public string EmpresaNome { get; set; }
+        public string EmpresaCnpj { get; set; }
+        public string EmpresaCidade { get; set; }
+        public string EmpresaUf { get; set; }
+        public string Ambiente { get; set; }
+        public bool PermiteNegativo { get; set; }
+        public bool TemCertificado { get; set; }
+        public bool PodeFaturar { get; set; }
+        public bool PodeEmitir { get; set; }
+    }
+
+    internal class ConfigLocal
+    {
+        public string UltimoEmail { get; set; } = "";
+        public string Impressora { get; set; } = "";
+        public string PortaBalanca { get; set; } = "";
+        public int BaudBalanca { get; set; } = 9600;
+        public string ModoBalancaEan { get; set; } = "desligada";
+        public string Maquininha { get; set; } = "Stone";
+        public string ChavePix { get; set; } = "";
+        public bool ImprimirAutomatico { get; set; }
+        public bool AbrirGavetaDinheiro { get; set; }
+        public bool EmitirAutomatico { get; set; }
+        public bool SomBip { get; set; }
+    }
+
+    internal class TurnoLocal
+    {
+        public int CaixaId { get; set; }
+        public bool Aberto { get; set; }
+        public string AbertoEm { get; set; } = "";
+        public decimal FundoInicial { get; set; }
+        public decimal TotalVendas { get; set; }
+        public int QuantidadeVendas { get; set; }
+        public decimal TotalSuprimentos { get; set; }
+        public decimal TotalSangrias { get; set; }
+        // Derived, so it is left out of the stored file.
+        [ScriptIgnore]
+        public decimal SaldoAtual { get { return FundoInicial + TotalVendas + TotalSuprimentos - TotalSangrias; } }
+    }
+
+    internal class ProdutoItem
+    {
+        public int Id { get; set; }
+        public string Sku { get; set; }
+        public string Nome { get; set; }
+        public string Ean { get; set; }
+        public string Ncm { get; set; }
+        public string Unidade { get; set; }
+        public bool MovimentaEstoque { get; set; }
+        public decimal Preco { get; set; }
+        public decimal Estoque { get; set; }
+    }
+
+    internal class FormaItem
+    {
+        public int Id { get; set; }
+        public string Nome { get; set; }
+        public string Tipo { get; set; }
+        public string CodigoFiscal { get; set; }
+    }
+
+    internal class ItemCarrinho
+    {
+        public ProdutoItem Produto { get; set; }
+        public decimal Quantidade { get; set; }
+        public decimal ValorUnitario { get; set; }
+        public decimal Subtotal { get { return Math.Round(Quantidade * ValorUnitario, 2); } }
+    }
+
+    /// <summary>
+    /// JSON files in %LOCALAPPDATA%\RalnoLix: the config of this machine and one shift file per
+    /// company. A missing or unreadable file reads as a new object.
+    /// </summary>
+    internal static class Armazenamento
+    {
+        private static string Pasta { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RalnoLix"); } }
+
+        public static ConfigLocal LerConfig() { return Ler<ConfigLocal>("config.json"); }
+        public static void SalvarConfig(ConfigLocal cfg) { Salvar("config.json", cfg); }
+        public static TurnoLocal LerTurno(int empresaId) { return Ler<TurnoLocal>("turno_" + empresaId + ".json"); }
+        public static void SalvarTurno(int empresaId, TurnoLocal turno) { Salvar("turno_" + empresaId + ".json", turno); }
+
+        private static T Ler<T>(string arquivo) where T : class, new()
+        {
+            try { return new JavaScriptSerializer().Deserialize<T>(File.ReadAllText(Path.Combine(Pasta, arquivo), Encoding.UTF8)) ?? new T(); }
+            catch { return new T(); }
+        }
+
+        private static void Salvar(string arquivo, object dados)
+        {
+            Directory.CreateDirectory(Pasta);
+            File.WriteAllText(Path.Combine(Pasta, arquivo), new JavaScriptSerializer().Serialize(dados), Encoding.UTF8);
+        }
+    }
+
+    // ================= API EVLEDOR ERP =================
+
+    internal static class ApiEvledor
+    {
+        private static string BaseUrl
+        {
+            get
+            {
+                string url = Environment.GetEnvironmentVariable("EVLEDOR_URL");
+                return (string.IsNullOrWhiteSpace(url) ? "http://localhost:5080" : url.Trim()).TrimEnd('/');
+            }
+        }
+
+        /// <summary>
+        /// Sends the body as JSON and returns the reply's JSON object, also for an error status,
+        /// whose "erro" the windows show. Only a reply that can't be had or isn't a JSON object
+        /// throws.
+        /// </summary>
+        public static Dictionary<string, object> Requisitar(string metodo, string caminho, object corpo, string token, int empresaId = 0)
+        {
+            var js = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+            string texto;
+            try
+            {
+                using (var resp = Enviar(metodo, caminho, corpo == null ? null : js.Serialize(corpo), token, empresaId))
+                using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+                    texto = sr.ReadToEnd();
+            }
+            catch (Exception ex) { throw new Exception("Não foi possível falar com o Evledor ERP (" + BaseUrl + "): " + ex.Message); }
+            Dictionary<string, object> mapa = null;
+            try { mapa = js.DeserializeObject(texto) as Dictionary<string, object>; } catch { }
+            if (mapa == null) throw new Exception("Resposta inválida do Evledor ERP.");
+            return mapa;
+        }
+
+        public static string BaixarDanfe(int documentoId, string token, int empresaId)
+        {
+            using (var resp = Enviar("GET", "/api/pdv/app/danfe?documento_id=" + documentoId, null, token, empresaId))
+            using (var ms = new MemoryStream())
+            {
+                resp.GetResponseStream().CopyTo(ms);
+                if (resp.StatusCode != HttpStatusCode.OK)
+                {
+                    Dictionary<string, object> erro = null;
+                    try { erro = new JavaScriptSerializer().DeserializeObject(Encoding.UTF8.GetString(ms.ToArray())) as Dictionary<string, object>; } catch { }
+                    throw new Exception(Str(erro, "erro", "DANFE indisponível."));
+                }
+                string caminho = Path.Combine(Path.GetTempPath(), "DANFE_" + documentoId + ".pdf");
+                File.WriteAllBytes(caminho, ms.ToArray());
+                return caminho;
+            }
+        }
+
+        // An error status still gives its response, so the caller can read the server's message.
+        private static HttpWebResponse Enviar(string metodo, string caminho, string json, string token, int empresaId)
+        {
+            var req = (HttpWebRequest)WebRequest.Create(BaseUrl + caminho);
+            req.Method = metodo;
+            req.Accept = "application/json";
+            req.Timeout = 30000;
+            if (!string.IsNullOrEmpty(token)) req.Headers["Authorization"] = "Bearer " + token;
+            if (empresaId > 0) req.Headers["X-Empresa-Id"] = empresaId.ToString(CultureInfo.InvariantCulture);
+            if (json != null)
+            {
+                byte[] dados = Encoding.UTF8.GetBytes(json);
+                req.ContentType = "application/json; charset=utf-8";
+                using (var s = req.GetRequestStream()) s.Write(dados, 0, dados.Length);
+            }
+            try { return (HttpWebResponse)req.GetResponse(); }
+            catch (WebException ex) when (ex.Response != null) { return (HttpWebResponse)ex.Response; }
+        }
+
+        public static bool Bool(Dictionary<string, object> m, string chave, bool padrao = false) { return Ler(m, chave, padrao, v => Convert.ToBoolean(v, CultureInfo.InvariantCulture)); }
+        public static string Str(Dictionary<string, object> m, string chave, string padrao = "") { return Ler(m, chave, padrao, v => Convert.ToString(v, CultureInfo.InvariantCulture)); }
+        public static int Int(Dictionary<string, object> m, string chave, int padrao = 0) { return Ler(m, chave, padrao, v => Convert.ToInt32(v, CultureInfo.InvariantCulture)); }
+        public static decimal Dec(Dictionary<string, object> m, string chave, decimal padrao = 0) { return Ler(m, chave, padrao, v => Convert.ToDecimal(v, CultureInfo.InvariantCulture)); }
+
+        public static List<Dictionary<string, object>> Lista(Dictionary<string, object> m, string chave)
+        {
+            object v = null;
+            var lista = m != null && m.TryGetValue(chave, out v) ? v as System.Collections.IEnumerable : null;
+            return lista == null ? new List<Dictionary<string, object>>() : lista.OfType<Dictionary<string, object>>().ToList();
+        }
+
+        public static Dictionary<string, object> Mapa(Dictionary<string, object> m, string chave)
+        {
+            object v = null;
+            return m != null && m.TryGetValue(chave, out v) ? v as Dictionary<string, object> : null;
+        }
+
+        private static T Ler<T>(Dictionary<string, object> m, string chave, T padrao, Func<object, T> converter)
+        {
+            object v;
+            if (m == null || !m.TryGetValue(chave, out v) || v == null) return padrao;
+            return converter(v);
+        }
+    }
+
+    // ================= DESIGN SYSTEM =================
+
+    internal static class DesignSystem
+    {
+        public static readonly SolidColorBrush Papel = Cor("#F6F3EF");
+        public static readonly SolidColorBrush Superficie = Cor("#FFFFFF");
+        public static readonly SolidColorBrush Rebaixado = Cor("#EFE9E2");
+        public static readonly SolidColorBrush Hover = Cor("#F2ECE5");
+        public static readonly SolidColorBrush Linha = Cor("#E5DDD4");
+        public static readonly SolidColorBrush LinhaForte = Cor("#8C7E71");
+        public static readonly SolidColorBrush Tinta = Cor("#1E1813");
+        public static readonly SolidColorBrush Suave = Cor("#62574D");
+        public static readonly SolidColorBrush Tenue = Cor("#9B8F84");
+        public static readonly SolidColorBrush Marca = Cor("#A8441F");
+        public static readonly SolidColorBrush Ok = Cor("#2F7A4A");
+        public static readonly SolidColorBrush OkSuave = Cor("#E5F2E9");
+        public static readonly SolidColorBrush Alerta = Cor("#9A6412");
+        public static readonly SolidColorBrush AlertaSuave = Cor("#FBF0DA");
+        public static readonly SolidColorBrush Erro = Cor("#B3261E");
+        public static readonly SolidColorBrush ErroSuave = Cor("#FBE8E6");
+
+        public static readonly FontFamily FonteMono = new FontFamily("Consolas");
+        public static readonly FontFamily FonteSans = new FontFamily("Segoe UI");
+        public static readonly CultureInfo PtBr = new CultureInfo("pt-BR");
+
+        public static string Moeda(decimal valor) { return "R$ " + valor.ToString("N2", PtBr); }
+        public static string Numero(decimal valor) { return valor.ToString("0.###", PtBr); }
+
+        public static DropShadowEffect SombraCard()
+        {
+            return new DropShadowEffect { Color = Color.FromRgb(0x1E, 0x18, 0x13), BlurRadius = 18, ShadowDepth = 2, Direction = 270, Opacity = 0.08 };
+        }
+
+        public static Border CriarLogoPequena()
+        {
+            return new Border
+            {
+                Width = 28, Height = 28, Background = Marca, CornerRadius = new CornerRadius(7),
+                Child = new TextBlock { Text = "{a}", Foreground = Brushes.White, FontSize = 12, FontWeight = FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, -1, 0, 0) }
+            };
+        }
+
+        public static Border CriarPill(string texto, Brush fundo, Brush cor)
+        {
+            return new Border
+            {
+                Background = fundo, CornerRadius = new CornerRadius(10), Padding = new Thickness(9, 3, 9, 3), VerticalAlignment = VerticalAlignment.Center,
+                Child = new TextBlock { Text = texto, Foreground = cor, FontSize = 11.5, FontWeight = FontWeights.SemiBold }
+            };
+        }
+
+        private static SolidColorBrush Cor(string hex)
+        {
+            var b = (SolidColorBrush)new BrushConverter().ConvertFromString(hex);
+            b.Freeze();
+            return b;
+        }
+
+        /// <summary>
+        /// The styles that the windows look up in Application.Current.Resources.
+        /// </summary>
+        public static ResourceDictionary CriarEstilos()
+        {
+            return (ResourceDictionary)System.Windows.Markup.XamlReader.Parse(@"
+<ResourceDictionary xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml'>
+  <Style x:Key='CampoTexto' TargetType='TextBox'>
+    <Setter Property='Height' Value='40'/>
+    <Setter Property='FontSize' Value='13.5'/>
+    <Setter Property='Padding' Value='10,0'/>
+    <Setter Property='VerticalContentAlignment' Value='Center'/>
+    <Setter Property='Background' Value='#FFFFFF'/>
+    <Setter Property='Foreground' Value='#1E1813'/>
+    <Setter Property='BorderBrush' Value='#8C7E71'/>
+  </Style>
+  <Style x:Key='CampoSenha' TargetType='PasswordBox'>
+    <Setter Property='Height' Value='40'/>
+    <Setter Property='FontSize' Value='13.5'/>
+    <Setter Property='Padding' Value='10,0'/>
+    <Setter Property='VerticalContentAlignment' Value='Center'/>
+    <Setter Property='Background' Value='#FFFFFF'/>
+    <Setter Property='Foreground' Value='#1E1813'/>
+    <Setter Property='BorderBrush' Value='#8C7E71'/>
+  </Style>
+  <Style x:Key='ComboEvledor' TargetType='ComboBox'>
+    <Setter Property='Height' Value='38'/>
+    <Setter Property='FontSize' Value='13'/>
+    <Setter Property='Padding' Value='10,0'/>
+    <Setter Property='VerticalContentAlignment' Value='Center'/>
+    <Setter Property='Foreground' Value='#1E1813'/>
+    <Setter Property='BorderBrush' Value='#8C7E71'/>
+  </Style>
+  <Style x:Key='CheckEvledor' TargetType='CheckBox'>
+    <Setter Property='FontSize' Value='13'/>
+    <Setter Property='Foreground' Value='#1E1813'/>
+    <Setter Property='Margin' Value='0,4,0,4'/>
+    <Setter Property='Cursor' Value='Hand'/>
+  </Style>
+  <Style x:Key='BtnPrimario' TargetType='Button'>
+    <Setter Property='Background' Value='#A8441F'/>
+    <Setter Property='Foreground' Value='#FFF8F3'/>
+    <Setter Property='FontFamily' Value='Segoe UI'/>
+    <Setter Property='FontSize' Value='13.5'/>
+    <Setter Property='FontWeight' Value='SemiBold'/>
+    <Setter Property='Height' Value='42'/>
+    <Setter Property='Padding' Value='20,0'/>
+    <Setter Property='Cursor' Value='Hand'/>
+    <Setter Property='Template'>
+      <Setter.Value>
+        <ControlTemplate TargetType='Button'>
+          <Border x:Name='bd' Background='{TemplateBinding Background}' CornerRadius='7' Padding='{TemplateBinding Padding}'>
+            <ContentPresenter HorizontalAlignment='Center' VerticalAlignment='Center' TextElement.Foreground='{TemplateBinding Foreground}'/>
+          </Border>
+          <ControlTemplate.Triggers>
+            <Trigger Property='IsMouseOver' Value='True'><Setter TargetName='bd' Property='Background' Value='#8F3817'/></Trigger>
+            <Trigger Property='IsEnabled' Value='False'><Setter TargetName='bd' Property='Background' Value='#EFE9E2'/><Setter Property='Foreground' Value='#9B8F84'/></Trigger>
+          </ControlTemplate.Triggers>
+        </ControlTemplate>
+      </Setter.Value>
+    </Setter>
+  </Style>
+  <Style x:Key='BtnSecundario' TargetType='Button'>
+    <Setter Property='Background' Value='#FFFFFF'/>
+    <Setter Property='Foreground' Value='#1E1813'/>
+    <Setter Property='BorderBrush' Value='#E5DDD4'/>
+    <Setter Property='FontFamily' Value='Segoe UI'/>
+    <Setter Property='FontSize' Value='13'/>
+    <Setter Property='Height' Value='40'/>
+    <Setter Property='Padding' Value='14,0'/>
+    <Setter Property='Cursor' Value='Hand'/>
+    <Setter Property='Template'>
+      <Setter.Value>
+        <ControlTemplate TargetType='Button'>
+          <Border x:Name='bd' Background='{TemplateBinding Background}' BorderBrush='{TemplateBinding BorderBrush}' BorderThickness='1' CornerRadius='7' Padding='{TemplateBinding Padding}'>
+            <ContentPresenter HorizontalAlignment='Center' VerticalAlignment='Center' TextElement.Foreground='{TemplateBinding Foreground}'/>
+          </Border>
+          <ControlTemplate.Triggers>
+            <Trigger Property='IsMouseOver' Value='True'><Setter TargetName='bd' Property='BorderBrush' Value='#8C7E71'/></Trigger>
+            <Trigger Property='IsEnabled' Value='False'><Setter TargetName='bd' Property='Opacity' Value='0.5'/></Trigger>
+          </ControlTemplate.Triggers>
+        </ControlTemplate>
+      </Setter.Value>
+    </Setter>
+  </Style>
+  <Style x:Key='BtnForma' TargetType='Button' BasedOn='{StaticResource BtnSecundario}'>
+    <Setter Property='Height' Value='36'/>
+    <Setter Property='FontWeight' Value='Medium'/>
+  </Style>
+  <Style x:Key='BtnFormaAtiva' TargetType='Button' BasedOn='{StaticResource BtnForma}'>
+    <Setter Property='Background' Value='#A8441F'/>
+    <Setter Property='Foreground' Value='#FFFFFF'/>
+    <Setter Property='BorderBrush' Value='#A8441F'/>
+    <Setter Property='FontWeight' Value='SemiBold'/>
+  </Style>
+</ResourceDictionary>");
+        }
     }
 }
