@@ -652,7 +652,7 @@ namespace RalnoLix
         {
             return (ResourceDictionary)System.Windows.Markup.XamlReader.Parse(@"
 <ResourceDictionary xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml'>
-  <Style x:Key='CampoTexto' TargetType='TextBox'>
+  <Style x:Key='Campo' TargetType='Control'>
     <Setter Property='Height' Value='40'/>
     <Setter Property='FontSize' Value='13.5'/>
     <Setter Property='Padding' Value='10,0'/>
@@ -661,15 +661,8 @@ namespace RalnoLix
     <Setter Property='Foreground' Value='#1E1813'/>
     <Setter Property='BorderBrush' Value='#8C7E71'/>
   </Style>
-  <Style x:Key='CampoSenha' TargetType='PasswordBox'>
-    <Setter Property='Height' Value='40'/>
-    <Setter Property='FontSize' Value='13.5'/>
-    <Setter Property='Padding' Value='10,0'/>
-    <Setter Property='VerticalContentAlignment' Value='Center'/>
-    <Setter Property='Background' Value='#FFFFFF'/>
-    <Setter Property='Foreground' Value='#1E1813'/>
-    <Setter Property='BorderBrush' Value='#8C7E71'/>
-  </Style>
+  <Style x:Key='CampoTexto' TargetType='TextBox' BasedOn='{StaticResource Campo}'/>
+  <Style x:Key='CampoSenha' TargetType='PasswordBox' BasedOn='{StaticResource Campo}'/>
   <Style x:Key='ComboEvledor' TargetType='ComboBox'>
     <Setter Property='Height' Value='38'/>
     <Setter Property='FontSize' Value='13'/>

@@ -71,5 +71,38 @@ namespace RalnoLix.Tests
             Assert.Equal(50.5m, ApiEvledor.Dec(fechado, "total_suprimentos"));
             Assert.Equal(30m, ApiEvledor.Dec(fechado, "total_sangrias"));
         }
+
+        [Fact]
+        public void Leitores_DaoOPadraoEConvertemSemCultura()
+        {
+            var m = new Dictionary<string, object> { { "n", null }, { "s", "12.5" }, { "b", "true" }, { "i", 7m }, { "l", new object[] { new Dictionary<string, object>(), 3 } } };
+            Assert.Equal("x", ApiEvledor.Str(null, "s", "x"));
+            Assert.Equal(4, ApiEvledor.Int(m, "falta", 4));
+            Assert.Equal(2m, ApiEvledor.Dec(m, "n", 2m));
+            Assert.Equal(12.5m, ApiEvledor.Dec(m, "s"));
+            Assert.True(ApiEvledor.Bool(m, "b"));
+            Assert.Equal("7", ApiEvledor.Str(m, "i"));
+            Assert.Single(ApiEvledor.Lista(m, "l"));
+            Assert.Empty(ApiEvledor.Lista(m, "falta"));
+            Assert.Null(ApiEvledor.Mapa(m, "s"));
+        }
+
+        [Fact]
+        public void Erros_DanfeDesconhecidaRespostaSemJsonEServidorFora()
+        {
+            var ex = Assert.Throws<Exception>(() => ApiEvledor.BaixarDanfe(999999, null, 1));
+            Assert.Equal("Documento 999999 não encontrado.", ex.Message);
+            ex = Assert.Throws<Exception>(() => ApiEvledor.Requisitar("GET", "/api/pdv/app/inexistente", null, null));
+            Assert.Equal("Resposta inválida do Evledor ERP.", ex.Message);
+
+            string url = Environment.GetEnvironmentVariable("EVLEDOR_URL");
+            try
+            {
+                Environment.SetEnvironmentVariable("EVLEDOR_URL", "http://localhost:1");
+                ex = Assert.Throws<Exception>(() => ApiEvledor.Requisitar("POST", "/api/pdv/app/login", new { email = "a", senha = "b" }, null));
+                Assert.StartsWith("Não foi possível falar com o Evledor ERP (http://localhost:1)", ex.Message);
+            }
+            finally { Environment.SetEnvironmentVariable("EVLEDOR_URL", url); }
+        }
     }
 }
