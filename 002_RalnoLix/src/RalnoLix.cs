@@ -518,10 +518,16 @@ namespace RalnoLix
                     texto = sr.ReadToEnd();
             }
             catch (Exception ex) { throw new Exception("Não foi possível falar com o Evledor ERP (" + BaseUrl + "): " + ex.Message); }
-            Dictionary<string, object> mapa = null;
-            try { mapa = js.DeserializeObject(texto) as Dictionary<string, object>; } catch { }
+            Dictionary<string, object> mapa = LerObjeto(js, texto);
             if (mapa == null) throw new Exception("Resposta inválida do Evledor ERP.");
             return mapa;
+        }
+
+        // The reply's JSON object, or null when the text isn't one.
+        private static Dictionary<string, object> LerObjeto(JavaScriptSerializer js, string texto)
+        {
+            try { return js.DeserializeObject(texto) as Dictionary<string, object>; }
+            catch { return null; }
         }
 
         public static string BaixarDanfe(int documentoId, string token, int empresaId)
@@ -532,8 +538,7 @@ namespace RalnoLix
                 resp.GetResponseStream().CopyTo(ms);
                 if (resp.StatusCode != HttpStatusCode.OK)
                 {
-                    Dictionary<string, object> erro = null;
-                    try { erro = new JavaScriptSerializer().DeserializeObject(Encoding.UTF8.GetString(ms.ToArray())) as Dictionary<string, object>; } catch { }
+                    var erro = LerObjeto(new JavaScriptSerializer(), Encoding.UTF8.GetString(ms.ToArray()));
                     throw new Exception(Str(erro, "erro", "DANFE indisponível."));
                 }
                 string caminho = Path.Combine(Path.GetTempPath(), "DANFE_" + documentoId + ".pdf");
