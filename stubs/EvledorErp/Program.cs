@@ -139,12 +139,12 @@ class Erp
             var forma = dados["formas"].AsArray().FirstOrDefault(f => (int)f["id"] == (int?)corpo["formaPagamentoId"]);
             if (forma == null) return Falha(400, "Forma de pagamento desconhecida.");
 
-            var itens = new List<(JsonNode produto, decimal quantidade, decimal valorUnitario)>();
+            var itens = new List<(JsonNode produto, decimal quantidade, decimal subtotal)>();
             foreach (var i in corpo["itens"]?.AsArray() ?? new JsonArray())
             {
                 var produto = emp["produtos"].AsArray().FirstOrDefault(p => (int)p["id"] == (int?)i["produtoId"]);
                 if (produto == null) return Falha(400, "Produto " + i["produtoId"] + " não encontrado.");
-                itens.Add((produto, Dec(i["quantidade"]), Dec(i["valorUnitario"])));
+                itens.Add((produto, Dec(i["quantidade"]), Math.Round(Dec(i["quantidade"]) * Dec(i["valorUnitario"]), 2)));
             }
             if (itens.Count == 0) return Falha(400, "A venda não tem itens.");
             // Lines of the same product are added up before they are held against its stock.
@@ -154,12 +154,12 @@ class Erp
 
             foreach (var (produto, quantidade, _) in itens)
                 if (Sim(produto["movimentaEstoque"])) produto["estoque"] = Dec(produto["estoque"]) - quantidade;
-            decimal total = itens.Sum(i => Math.Round(i.quantidade * i.valorUnitario, 2)) - Dec(corpo["desconto"]);
+            decimal total = itens.Sum(i => i.subtotal) - Dec(corpo["desconto"]);
             if (caixasAbertos.TryGetValue(empresaId, out var caixa)) { caixa.TotalVendas += total; caixa.QuantidadeVendas++; }
 
             string modelo = (string)corpo["modelo"] == "55" ? "55" : "65";
             var doc = new Documento { Id = documentos.Count + 1, PedidoId = ++ultimoPedido, Empresa = emp, Modelo = modelo, Status = "rascunho", Total = total };
-            doc.Itens.AddRange(itens.Select(i => i.quantidade.ToString("0.###", PtBr) + " x " + (string)i.produto["nome"] + " = R$ " + Math.Round(i.quantidade * i.valorUnitario, 2).ToString("N2", PtBr)));
+            doc.Itens.AddRange(itens.Select(i => i.quantidade.ToString("0.###", PtBr) + " x " + (string)i.produto["nome"] + " = R$ " + i.subtotal.ToString("N2", PtBr)));
             documentos[doc.Id] = doc;
 
             string motivo = null;
