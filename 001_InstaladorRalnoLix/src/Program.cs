@@ -247,8 +247,8 @@ namespace InstaladorRalnoLix
                     "del /Q \"" + atalhoDesktop + "\" >nul 2>&1\r\n" +
                     "del /Q \"" + atalhoStart + "\" >nul 2>&1\r\n" +
                     "reg delete \"HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\RalnoLix\" /f >nul 2>&1\r\n" +
-                    "start /b \"\" cmd /c \"timeout /t 1 >nul & rmdir /s /q \\\"" + pasta + "\\\"\"\r\n",
-                    System.Text.Encoding.Default);
+                    "start /b \"\" cmd /c \"timeout /t 1 >nul & rmdir /s /q \"" + pasta + "\"\"\r\n",
+                    System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
 
                 // Writing under HKCU makes the entry per-user and needs no elevation, matching the
                 // default folder under LocalApplicationData. The key name must stay equal to the

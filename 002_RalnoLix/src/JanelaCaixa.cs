@@ -41,25 +41,25 @@ namespace RalnoLix
                 {
                     decimal fundo;
                     // The comma becomes a dot so "200,00" parses as 200.00 under the invariant
-                    // culture. If parsing fails, TryParse leaves fundo at 0, so the shift opens
-                    // with a zero float instead of being blocked.
-                    decimal.TryParse(txtFundo.Text.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out fundo);
+                    // culture. Text that does not parse opens nothing, and the window stays open.
+                    if (!decimal.TryParse(txtFundo.Text.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out fundo)) return;
                     // Negative input is clamped, so the opening float is never below zero.
                     fundo = Math.Max(0, fundo);
-                    // caixaId stays 0 if the request throws or the response has no "caixa" map.
-                    // Later movements and the close send a null caixaId whenever it is 0.
+                    // caixaId stays 0 if the response has no "caixa" map. Later movements and
+                    // the close send a null caixaId whenever it is 0.
                     int caixaId = 0;
                     try
                     {
                         // The action is selected by the "acao" field. The same endpoint handles
                         // abrir, suprimento, sangria and fechar.
                         var resp = ApiEvledor.Requisitar("POST", "/api/pdv/app/caixa", new { acao = "abrir", empresaId = sessao.EmpresaId, pcNome = Environment.MachineName, versao = "1.2.0", fundoTroco = fundo }, sessao.AccessToken, sessao.EmpresaId);
+                        if (!ApiEvledor.Bool(resp, "ok")) throw new Exception(ApiEvledor.Str(resp, "erro", "Falha ao abrir o caixa."));
                         var c = ApiEvledor.Mapa(resp, "caixa");
                         if (c != null) caixaId = ApiEvledor.Int(c, "id");
                     }
-                    catch { }
-                    // The shift is marked open locally even when the server call failed. Only
-                    // these fields are set, so every total starts at its default.
+                    // A failed call is shown and leaves the shift closed, with the window open.
+                    catch (Exception ex) { MessageBox.Show(this, ex.Message, "Caixa"); return; }
+                    // Only these fields are set, so every total starts at its default.
                     TurnoAtualizado = new TurnoLocal { CaixaId = caixaId, Aberto = true, FundoInicial = fundo, AbertoEm = DateTime.Now.ToString("dd/MM/yyyy HH:mm") };
                     DialogResult = true;
                     Close();
@@ -111,10 +111,15 @@ namespace RalnoLix
                     // becomes 50.5.
                     if (decimal.TryParse(txtVal.Text.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out v) && v > 0)
                     {
-                        // The local total is increased even if the request throws. `atual` is the
-                        // same object assigned to TurnoAtualizado in the constructor, so the
-                        // caller sees the change through that property.
-                        try { ApiEvledor.Requisitar("POST", "/api/pdv/app/caixa", new { acao = "suprimento", empresaId = sessao.EmpresaId, caixaId = atual.CaixaId > 0 ? (int?)atual.CaixaId : null, valor = v }, sessao.AccessToken, sessao.EmpresaId); } catch { }
+                        // A failed call is shown and changes nothing locally, with the window
+                        // open. `atual` is the same object assigned to TurnoAtualizado in the
+                        // constructor, so the caller sees the change through that property.
+                        try
+                        {
+                            var resp = ApiEvledor.Requisitar("POST", "/api/pdv/app/caixa", new { acao = "suprimento", empresaId = sessao.EmpresaId, caixaId = atual.CaixaId > 0 ? (int?)atual.CaixaId : null, valor = v }, sessao.AccessToken, sessao.EmpresaId);
+                            if (!ApiEvledor.Bool(resp, "ok")) throw new Exception(ApiEvledor.Str(resp, "erro", "Falha ao lançar o suprimento."));
+                        }
+                        catch (Exception ex) { MessageBox.Show(this, ex.Message, "Caixa"); return; }
                         // SaldoAtual is not recalculated here. The summary box is built once, so
                         // this dialog closes after each movement rather than refreshing it.
                         atual.TotalSuprimentos += v;
@@ -129,9 +134,13 @@ namespace RalnoLix
                     if (decimal.TryParse(txtVal.Text.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out v) && v > 0)
                     {
                         // This mirrors the supply case with "sangria": the same validation, the
-                        // same null caixaId when it is 0, and the local total is still updated if
-                        // the call throws.
-                        try { ApiEvledor.Requisitar("POST", "/api/pdv/app/caixa", new { acao = "sangria", empresaId = sessao.EmpresaId, caixaId = atual.CaixaId > 0 ? (int?)atual.CaixaId : null, valor = v }, sessao.AccessToken, sessao.EmpresaId); } catch { }
+                        // same null caixaId when it is 0, and a failed call changes nothing.
+                        try
+                        {
+                            var resp = ApiEvledor.Requisitar("POST", "/api/pdv/app/caixa", new { acao = "sangria", empresaId = sessao.EmpresaId, caixaId = atual.CaixaId > 0 ? (int?)atual.CaixaId : null, valor = v }, sessao.AccessToken, sessao.EmpresaId);
+                            if (!ApiEvledor.Bool(resp, "ok")) throw new Exception(ApiEvledor.Str(resp, "erro", "Falha ao lançar a sangria."));
+                        }
+                        catch (Exception ex) { MessageBox.Show(this, ex.Message, "Caixa"); return; }
                         atual.TotalSangrias += v;
                         DialogResult = true; Close();
                     }
@@ -153,9 +162,15 @@ namespace RalnoLix
                     // changing the shift.
                     var r = MessageBox.Show(this, "Fechar turno com saldo " + DesignSystem.Moeda(atual.SaldoAtual) + "?", "Fechar caixa", MessageBoxButton.YesNo);
                     if (r != MessageBoxResult.Yes) return;
-                    try { ApiEvledor.Requisitar("POST", "/api/pdv/app/caixa", new { acao = "fechar", empresaId = sessao.EmpresaId, caixaId = atual.CaixaId > 0 ? (int?)atual.CaixaId : null }, sessao.AccessToken, sessao.EmpresaId); } catch { }
+                    try
+                    {
+                        var resp = ApiEvledor.Requisitar("POST", "/api/pdv/app/caixa", new { acao = "fechar", empresaId = sessao.EmpresaId, caixaId = atual.CaixaId > 0 ? (int?)atual.CaixaId : null }, sessao.AccessToken, sessao.EmpresaId);
+                        if (!ApiEvledor.Bool(resp, "ok")) throw new Exception(ApiEvledor.Str(resp, "erro", "Falha ao fechar o caixa."));
+                    }
+                    // A failed call is shown and keeps the shift open, with its totals.
+                    catch (Exception ex) { MessageBox.Show(this, ex.Message, "Caixa"); return; }
                     // A fresh closed shift replaces the old one, so all totals and the CaixaId are
-                    // discarded locally, whatever the outcome of the request.
+                    // discarded locally once the server has closed the register.
                     TurnoAtualizado = new TurnoLocal { Aberto = false };
                     DialogResult = true;
                     Close();

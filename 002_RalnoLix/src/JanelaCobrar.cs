@@ -176,6 +176,9 @@ namespace RalnoLix
 
             _btnConfirmar = new Button { Content = "Confirmar venda (" + DesignSystem.Moeda(total) + ")", Style = (Style)System.Windows.Application.Current.Resources["BtnPrimario"], Height = 42, IsDefault = true };
             _btnConfirmar.Click += (s, e) => Confirmar();
+            // While the sale is being sent, ESC and the title bar cannot close the dialog, so the
+            // reply always finds it open.
+            Closing += (s, e) => e.Cancel = !_btnConfirmar.IsEnabled && !Concluida;
             Grid.SetColumn(_btnConfirmar, 2); footer.Children.Add(_btnConfirmar);
 
             grid.Children.Add(footer);
@@ -204,14 +207,14 @@ namespace RalnoLix
 
         private void Confirmar()
         {
+            if (_formas.Count == 0) { MessageBox.Show(this, "Nenhuma forma de pagamento cadastrada.", "Erro na venda", MessageBoxButton.OK, MessageBoxImage.Error); return; }
             // The button is disabled first so that a second click or Enter, which is bound through
             // IsDefault, cannot post the same sale twice while the request is running. Only the
             // failure path turns it back on.
             _btnConfirmar.IsEnabled = false;
             _btnConfirmar.Content = "Processando venda e SEFAZ...";
 
-            // Math.Max stops a -1 index from throwing when the combo has a list. If the list is
-            // empty, this indexing still throws on the UI thread, before any work is queued.
+            // Math.Max stops a -1 index from throwing when the combo has a list.
             var forma = _formas[Math.Max(0, _cbForma.SelectedIndex)];
             // This parse must match the TextChanged handler so the amount sent is the one the
             // change label showed. With the comma mapped to a dot and InvariantCulture, "50,00"
@@ -278,7 +281,7 @@ namespace RalnoLix
                     decimal troco = ApiEvledor.Dec(resp, "troco", 0);
 
                     // Gaveta
-                    bool ehDinheiro = forma.CodigoFiscal == "01" || forma.Nome.ToLowerInvariant().Contains("dinheiro");
+                    bool ehDinheiro = forma.CodigoFiscal == "01" || (forma.Tipo + " " + forma.Nome).ToLowerInvariant().Contains("dinheiro");
                     // The cash drawer opens at most once. When a receipt is printed, the drawer
                     // kick goes with the print job through the last argument. Only when nothing is
                     // printed is AbrirGaveta called on its own. Printer or drawer errors are
