@@ -18,7 +18,7 @@ using System.Windows.Threading;
 
 namespace RalnoLix
 {
-    // [PdvPage] janela principal: carrinho + leitura de codigo de barras + cobranca + NFC-e.
+    // janela principal: carrinho + leitura de codigo de barras + cobranca + NFC-e.
     internal class JanelaPdv : Window
     {
         /// <summary>
@@ -198,7 +198,6 @@ namespace RalnoLix
         /// </summary>
         private UIElement MontarLayout()
         {
-            // [PdvFrame]
             Border frame = new Border
             {
                 Margin = new Thickness(14),
@@ -210,7 +209,7 @@ namespace RalnoLix
             };
             DockPanel arvore = new DockPanel();
 
-            // [PdvTopBar] barra superior
+            // barra superior
             Border barraSuperior = new Border
             {
                 BorderBrush = DesignSystem.Linha,
@@ -258,16 +257,15 @@ namespace RalnoLix
             barraSuperior.Child = grid;
             arvore.Children.Add(barraSuperior);
 
-            // [PdvWorkspace] area principal dividida
+            // area principal dividida
             Grid workspace = new Grid();
             workspace.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(60, GridUnitType.Star) });
             workspace.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(40, GridUnitType.Star) });
 
-            // [PdvLeftPane] esquerda: leitura + catalogo
+            // esquerda: leitura + catalogo
             Border paneEsquerdo = new Border { BorderBrush = DesignSystem.Linha, BorderThickness = new Thickness(0, 0, 1, 0), Padding = new Thickness(20, 18, 20, 18) };
             DockPanel arvoreEsq = new DockPanel();
 
-            // [PdvScanBar]
             Grid gridLeitura = new Grid { Margin = new Thickness(0, 0, 0, 12) };
             gridLeitura.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             gridLeitura.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -309,13 +307,11 @@ namespace RalnoLix
             gridLeitura.Children.Add(btnLancar);
             arvoreEsq.Children.Add(gridLeitura);
 
-            // [PdvAlertBanner]
             _txtAviso = new TextBlock { FontSize = 12.5, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap };
             _boxAviso = new Border { CornerRadius = new CornerRadius(7), Padding = new Thickness(12, 9, 12, 9), Margin = new Thickness(0, 0, 0, 12), Visibility = Visibility.Collapsed, Child = _txtAviso };
             DockPanel.SetDock(_boxAviso, Dock.Top);
             arvoreEsq.Children.Add(_boxAviso);
 
-            // [PdvHardwareRow]
             UniformGrid gridHw = new UniformGrid { Columns = 4, Margin = new Thickness(0, 12, 0, 0) };
             // Docked bottom before the catalog is added, so the scroll viewer, added last, fills
             // the remaining space.
@@ -326,7 +322,7 @@ namespace RalnoLix
             gridHw.Children.Add(CriarCartaoHw("Impressora", NomeImpressoraCurto(), out _hwImp, delegate { AbrirHardware(); }, new Thickness(0)));
             arvoreEsq.Children.Add(gridHw);
 
-            // [PdvCatalogGrid] catalogo
+            // catalogo
             ScrollViewer scrollProdutos = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
             StackPanel stackProdutos = new StackPanel();
             _gridProdutos = new UniformGrid { Columns = 3, VerticalAlignment = VerticalAlignment.Top };
@@ -356,10 +352,9 @@ namespace RalnoLix
             paneEsquerdo.Child = arvoreEsq;
             Grid.SetColumn(paneEsquerdo, 0);
 
-            // [PdvRightPane] direita: carrinho + cobranca
+            // direita: carrinho + cobranca
             DockPanel paneDireito = new DockPanel();
 
-            // [PdvCartHeader]
             Border cabecalhoCupom = new Border { BorderBrush = DesignSystem.Linha, BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(18, 12, 18, 12) };
             DockPanel.SetDock(cabecalhoCupom, Dock.Top);
             Grid gridCabCupom = new Grid();
@@ -381,7 +376,6 @@ namespace RalnoLix
             cabecalhoCupom.Child = gridCabCupom;
             paneDireito.Children.Add(cabecalhoCupom);
 
-            // [PdvPaymentPanel]
             Border rodapeCupom = new Border { Background = DesignSystem.Rebaixado, BorderBrush = DesignSystem.Linha, BorderThickness = new Thickness(0, 1, 0, 0), Padding = new Thickness(18, 14, 18, 18) };
             // The footer is docked bottom before the item scroll is added, so the item list takes
             // the leftover height.
@@ -429,7 +423,7 @@ namespace RalnoLix
             rodapeCupom.Child = painelFechamento;
             paneDireito.Children.Add(rodapeCupom);
 
-            // [PdvCartScroll] itens
+            // itens
             ScrollViewer scrollCupom = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new Thickness(18, 6, 18, 6) };
             _listaCupom = new StackPanel();
             scrollCupom.Content = _listaCupom;
@@ -1040,7 +1034,6 @@ namespace RalnoLix
         /// </summary>
         private string PedirTexto(string titulo, string descricao, string inicial)
         {
-            // [PdvInputDialog]
             Window janela = new Window
             {
                 Title = titulo,
