@@ -1,7 +1,6 @@
 using System;
 using Controls = System.Windows.Controls;
 using System.Windows;
-using System.Windows.Documents;
 using System.Windows.Media;
 using System.Diagnostics;
 using System.IO;
@@ -183,8 +182,7 @@ namespace InstaladorRalnoLix
         /// </summary>
         private static SolidColorBrush Cor(string hex)
         {
-            var conv = new System.Windows.Media.BrushConverter();
-            var b = (System.Windows.Media.SolidColorBrush)conv.ConvertFromString(hex);
+            var b = (SolidColorBrush)new BrushConverter().ConvertFromString(hex);
             b.Freeze();
             return b;
         }

@@ -6,9 +6,6 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
-using System.Windows.Threading;
-using System.Web.Script.Serialization;
 
 namespace RalnoLix
 {
@@ -52,7 +49,7 @@ namespace RalnoLix
             grid.Children.Add(gridTop);
 
             grid.Children.Add(new TextBlock { Text = "Forma de pagamento", FontSize = 12, FontWeight = FontWeights.Medium, Foreground = DesignSystem.Suave, Margin = new Thickness(0, 0, 0, 5) });
-            _cbForma = new ComboBox { Style = (Style)System.Windows.Application.Current.Resources["ComboEvledor"], Margin = new Thickness(0, 0, 0, 14) };
+            _cbForma = new ComboBox { Style = (Style)Application.Current.Resources["ComboEvledor"], Margin = new Thickness(0, 0, 0, 14) };
             foreach (var f in formas) _cbForma.Items.Add(f.Nome);
             int selIdx = formas.FindIndex(f => f.Id == formaId);
             _cbForma.SelectedIndex = selIdx >= 0 ? selIdx : (formas.Count > 0 ? 0 : -1);
@@ -62,14 +59,14 @@ namespace RalnoLix
             // Painel Dinheiro
             var dinPanel = new StackPanel();
             dinPanel.Children.Add(new TextBlock { Text = "Valor recebido em dinheiro (R$)", FontSize = 12, Foreground = DesignSystem.Suave, Margin = new Thickness(0, 0, 0, 5) });
-            _txtRecebido = new TextBox { Style = (Style)System.Windows.Application.Current.Resources["CampoTexto"], FontFamily = DesignSystem.FonteMono, Margin = new Thickness(0, 0, 0, 8) };
+            _txtRecebido = new TextBox { Style = (Style)Application.Current.Resources["CampoTexto"], FontFamily = DesignSystem.FonteMono, Margin = new Thickness(0, 0, 0, 8) };
             _txtTroco = new TextBlock { Text = "Troco: R$ 0,00", FontFamily = DesignSystem.FonteMono, FontSize = 15, FontWeight = FontWeights.Bold, Foreground = DesignSystem.Ok, Margin = new Thickness(0, 6, 0, 0) };
             _txtRecebido.TextChanged += (s, e) =>
             {
                 // This is a preview only. For example, with a total of 37.50 and "50,00" typed in,
                 // the change is 12.50. An amount at or below the total shows 0 rather than a
                 // negative value.
-                decimal.TryParse(_txtRecebido.Text.Replace(",", "."), System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out decimal rec);
+                decimal.TryParse(_txtRecebido.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out decimal rec);
                 decimal troco = rec > _total ? Math.Round(rec - _total, 2) : 0;
                 _txtTroco.Text = "Troco: " + DesignSystem.Moeda(troco);
             };
@@ -81,7 +78,7 @@ namespace RalnoLix
                 decimal vLocal = n;
                 // The "Exato" label is chosen by value. If the total happens to equal 20, 50, 100
                 // or 200, two buttons will put the same amount in the field.
-                var b = new Button { Content = n == total ? "Exato" : DesignSystem.Moeda(n), Style = (Style)System.Windows.Application.Current.Resources["BtnSecundario"], Height = 28, Margin = new Thickness(0, 0, 6, 4) };
+                var b = new Button { Content = n == total ? "Exato" : DesignSystem.Moeda(n), Style = (Style)Application.Current.Resources["BtnSecundario"], Height = 28, Margin = new Thickness(0, 0, 6, 4) };
                 // The quick button writes the amount with pt-BR formatting, so it uses a decimal
                 // comma. The parser above turns that comma into a dot, which keeps the round trip
                 // exact.
@@ -96,7 +93,7 @@ namespace RalnoLix
             // Painel PIX
             var pixPanel = new StackPanel();
             pixPanel.Children.Add(new TextBlock { Text = string.IsNullOrWhiteSpace(_cfg.ChavePix) ? "Nenhuma chave PIX configurada (adicione em F10 Equipamentos para gerar Copia e Cola)." : "Chave PIX da loja: " + _cfg.ChavePix, FontSize = 12.5, Foreground = DesignSystem.Tinta, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10) });
-            var btnCopiarPix = new Button { Content = "Copiar PIX Copia e Cola (" + DesignSystem.Moeda(total) + ")", Style = (Style)System.Windows.Application.Current.Resources["BtnSecundario"] };
+            var btnCopiarPix = new Button { Content = "Copiar PIX Copia e Cola (" + DesignSystem.Moeda(total) + ")", Style = (Style)Application.Current.Resources["BtnSecundario"] };
             btnCopiarPix.Click += (s, e) =>
             {
                 // An empty code is treated as missing configuration. The code is generated for the
@@ -114,15 +111,15 @@ namespace RalnoLix
             var cartPanel = new StackPanel();
             cartPanel.Children.Add(new TextBlock { Text = "Maquininha · " + _cfg.Maquininha, FontSize = 12.5, FontWeight = FontWeights.SemiBold, Foreground = DesignSystem.Tinta, Margin = new Thickness(0, 0, 0, 8) });
             var uGrid = new System.Windows.Controls.Primitives.UniformGrid { Columns = 3 };
-            _cbBandeira = new ComboBox { Style = (Style)System.Windows.Application.Current.Resources["ComboEvledor"], Margin = new Thickness(0, 0, 8, 0) };
+            _cbBandeira = new ComboBox { Style = (Style)Application.Current.Resources["ComboEvledor"], Margin = new Thickness(0, 0, 8, 0) };
             foreach (var b in new[] { "Visa", "Mastercard", "Elo", "Amex", "Hipercard", "Outra" }) _cbBandeira.Items.Add(b);
             _cbBandeira.SelectedIndex = 0;
 
-            _cbParcelas = new ComboBox { Style = (Style)System.Windows.Application.Current.Resources["ComboEvledor"], Margin = new Thickness(0, 0, 8, 0) };
+            _cbParcelas = new ComboBox { Style = (Style)Application.Current.Resources["ComboEvledor"], Margin = new Thickness(0, 0, 8, 0) };
             for (int i = 1; i <= 12; i++) _cbParcelas.Items.Add(i + "x");
             _cbParcelas.SelectedIndex = 0;
 
-            _txtNsu = new TextBox { Style = (Style)System.Windows.Application.Current.Resources["CampoTexto"], FontFamily = DesignSystem.FonteMono, Height = 38, ToolTip = "NSU / Autorização (opcional)" };
+            _txtNsu = new TextBox { Style = (Style)Application.Current.Resources["CampoTexto"], FontFamily = DesignSystem.FonteMono, Height = 38, ToolTip = "NSU / Autorização (opcional)" };
 
             uGrid.Children.Add(_cbBandeira);
             uGrid.Children.Add(_cbParcelas);
@@ -141,7 +138,7 @@ namespace RalnoLix
 
             var mPanel = new StackPanel();
             mPanel.Children.Add(new TextBlock { Text = "Nota fiscal", FontSize = 12, Foreground = DesignSystem.Suave, Margin = new Thickness(0, 0, 0, 4) });
-            _cbModelo = new ComboBox { Style = (Style)System.Windows.Application.Current.Resources["ComboEvledor"] };
+            _cbModelo = new ComboBox { Style = (Style)Application.Current.Resources["ComboEvledor"] };
             _cbModelo.Items.Add("NFC-e (65 · Cupom)"); _cbModelo.Items.Add("NF-e (55 · Completa)");
             _cbModelo.SelectedIndex = 0;
             mPanel.Children.Add(_cbModelo);
@@ -149,7 +146,7 @@ namespace RalnoLix
 
             var cpfPanel = new StackPanel();
             cpfPanel.Children.Add(new TextBlock { Text = "CPF/CNPJ na nota (opcional)", FontSize = 12, Foreground = DesignSystem.Suave, Margin = new Thickness(0, 0, 0, 4) });
-            _txtCpf = new TextBox { Style = (Style)System.Windows.Application.Current.Resources["CampoTexto"], FontFamily = DesignSystem.FonteMono, Height = 38, Text = cpf };
+            _txtCpf = new TextBox { Style = (Style)Application.Current.Resources["CampoTexto"], FontFamily = DesignSystem.FonteMono, Height = 38, Text = cpf };
             cpfPanel.Children.Add(_txtCpf);
             Grid.SetColumn(cpfPanel, 2); gridModelo.Children.Add(cpfPanel);
             grid.Children.Add(gridModelo);
@@ -157,12 +154,12 @@ namespace RalnoLix
             // Printer names that look like virtual printers such as PDF, XPS, OneNote or Fax do
             // not get automatic printing, so the receipt does not open a save dialog on every
             // sale. The cashier can still tick the box by hand.
-            bool isPdf = !string.IsNullOrEmpty(_cfg.Impressora) && System.Text.RegularExpressions.Regex.IsMatch(_cfg.Impressora, "PDF|XPS|OneNote|Fax", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            bool isPdf = !string.IsNullOrEmpty(_cfg.Impressora) && Regex.IsMatch(_cfg.Impressora, "PDF|XPS|OneNote|Fax", RegexOptions.IgnoreCase);
 
             // Automatic transmission is pre-ticked only when there is a certificate, the local
             // setting allows it, and the session is allowed to emit.
-            _chkSefaz = new CheckBox { Style = (Style)System.Windows.Application.Current.Resources["CheckEvledor"], Content = "Transmitir nota automaticamente para a SEFAZ", IsChecked = _sessao.TemCertificado && _cfg.EmitirAutomatico && _sessao.PodeEmitir };
-            _chkImprimir = new CheckBox { Style = (Style)System.Windows.Application.Current.Resources["CheckEvledor"], Content = "Imprimir cupom térmico (" + (string.IsNullOrEmpty(_cfg.Impressora) ? "não configurada" : _cfg.Impressora) + ")", IsChecked = _cfg.ImprimirAutomatico && !string.IsNullOrEmpty(_cfg.Impressora) && !isPdf, Margin = new Thickness(0, 4, 0, 16) };
+            _chkSefaz = new CheckBox { Style = (Style)Application.Current.Resources["CheckEvledor"], Content = "Transmitir nota automaticamente para a SEFAZ", IsChecked = _sessao.TemCertificado && _cfg.EmitirAutomatico && _sessao.PodeEmitir };
+            _chkImprimir = new CheckBox { Style = (Style)Application.Current.Resources["CheckEvledor"], Content = "Imprimir cupom térmico (" + (string.IsNullOrEmpty(_cfg.Impressora) ? "não configurada" : _cfg.Impressora) + ")", IsChecked = _cfg.ImprimirAutomatico && !string.IsNullOrEmpty(_cfg.Impressora) && !isPdf, Margin = new Thickness(0, 4, 0, 16) };
             grid.Children.Add(_chkSefaz);
             grid.Children.Add(_chkImprimir);
 
@@ -171,10 +168,10 @@ namespace RalnoLix
             footer.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) });
             footer.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-            var cancel = new Button { Content = "Voltar (ESC)", Style = (Style)System.Windows.Application.Current.Resources["BtnSecundario"], Height = 42, IsCancel = true };
+            var cancel = new Button { Content = "Voltar (ESC)", Style = (Style)Application.Current.Resources["BtnSecundario"], Height = 42, IsCancel = true };
             Grid.SetColumn(cancel, 0); footer.Children.Add(cancel);
 
-            _btnConfirmar = new Button { Content = "Confirmar venda (" + DesignSystem.Moeda(total) + ")", Style = (Style)System.Windows.Application.Current.Resources["BtnPrimario"], Height = 42, IsDefault = true };
+            _btnConfirmar = new Button { Content = "Confirmar venda (" + DesignSystem.Moeda(total) + ")", Style = (Style)Application.Current.Resources["BtnPrimario"], Height = 42, IsDefault = true };
             _btnConfirmar.Click += (s, e) => Confirmar();
             // While the sale is being sent, ESC and the title bar cannot close the dialog, so the
             // reply always finds it open.
@@ -192,7 +189,7 @@ namespace RalnoLix
             // list in the same order. A position in the combo is therefore a position in _formas.
             if (_cbForma.SelectedIndex < 0 || _cbForma.SelectedIndex >= _formas.Count) return;
             var f = _formas[_cbForma.SelectedIndex];
-            var tipo = ((f.Tipo + " " + f.Nome).ToLowerInvariant());
+            var tipo = (f.Tipo + " " + f.Nome).ToLowerInvariant();
             // Each payment method is matched either by its fiscal code or by a word in its type or
             // name. More than one panel can show at once, for example a method named "Cartão PIX".
             // If nothing matches, all three panels are hidden.
@@ -343,7 +340,7 @@ namespace RalnoLix
                                     // UseShellExecute lets the default PDF viewer open the
                                     // downloaded file. Errors from the download or the launch are
                                     // shown to the cashier, but the sale stays concluded.
-                                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = path, UseShellExecute = true });
+                                    Process.Start(new ProcessStartInfo { FileName = path, UseShellExecute = true });
                                 }
                                 catch (Exception ex) { MessageBox.Show(this, "Erro ao abrir DANFE: " + ex.Message); }
                             }

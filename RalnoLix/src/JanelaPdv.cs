@@ -2,19 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Management;
-using System.Runtime.ExceptionServices;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
-using System.Windows.Threading;
 
 namespace RalnoLix
 {
@@ -205,7 +199,7 @@ namespace RalnoLix
                 BorderBrush = DesignSystem.Linha,
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(12),
-                Effect = (Effect)DesignSystem.SombraCard()
+                Effect = DesignSystem.SombraCard()
             };
             DockPanel arvore = new DockPanel();
 
@@ -449,8 +443,7 @@ namespace RalnoLix
         /// </summary>
         private Border CriarCartaoHw(string titulo, string subtitulo, out TextBlock lblSub, Action aoClicar, Thickness margem)
         {
-            TextBlock sub = new TextBlock { Text = subtitulo, FontSize = 11.5, Foreground = DesignSystem.Suave, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 2, 0, 0) };
-            lblSub = sub;
+            lblSub = new TextBlock { Text = subtitulo, FontSize = 11.5, Foreground = DesignSystem.Suave, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 2, 0, 0) };
             Border card = new Border
             {
                 Background = DesignSystem.Superficie,
@@ -465,7 +458,7 @@ namespace RalnoLix
                     Children =
                     {
                         new TextBlock { Text = titulo, FontSize = 12, FontWeight = FontWeights.SemiBold, Foreground = DesignSystem.Tinta },
-                        sub
+                        lblSub
                     }
                 }
             };

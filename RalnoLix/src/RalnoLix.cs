@@ -8,13 +8,11 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Linq;
 using System.Windows.Media.Effects;
-using System.Windows.Controls.Primitives;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Globalization;
-using System.Security.Cryptography.X509Certificates;
 using System.Web.Script.Serialization;
 
 namespace RalnoLix
