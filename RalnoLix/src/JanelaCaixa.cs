@@ -102,8 +102,8 @@ namespace RalnoLix
                 linhaMov.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                 var txtVal = new TextBox { Style = (Style)Application.Current.Resources["CampoTexto"], FontFamily = DesignSystem.FonteMono, Height = 36 };
                 Grid.SetColumn(txtVal, 0);
-                var mkSupr = new Button { Content = "+ Suprimento", Style = (Style)Application.Current.Resources["BtnSecundario"], Height = 36 };
-                mkSupr.Click += (s, e) =>
+                var btnSuprimento = new Button { Content = "+ Suprimento", Style = (Style)Application.Current.Resources["BtnSecundario"], Height = 36 };
+                btnSuprimento.Click += (s, e) =>
                 {
                     decimal v;
                     // Empty, unparseable, zero or negative values do nothing, and the window stays
@@ -126,9 +126,9 @@ namespace RalnoLix
                         DialogResult = true; Close();
                     }
                 };
-                Grid.SetColumn(mkSupr, 2);
-                var mkSang = new Button { Content = "− Sangria", Style = (Style)Application.Current.Resources["BtnSecundario"], Height = 36 };
-                mkSang.Click += (s, e) =>
+                Grid.SetColumn(btnSuprimento, 2);
+                var btnSangria = new Button { Content = "− Sangria", Style = (Style)Application.Current.Resources["BtnSecundario"], Height = 36 };
+                btnSangria.Click += (s, e) =>
                 {
                     decimal v;
                     if (decimal.TryParse(txtVal.Text.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out v) && v > 0)
@@ -145,10 +145,10 @@ namespace RalnoLix
                         DialogResult = true; Close();
                     }
                 };
-                Grid.SetColumn(mkSang, 4);
+                Grid.SetColumn(btnSangria, 4);
                 linhaMov.Children.Add(txtVal);
-                linhaMov.Children.Add(mkSupr);
-                linhaMov.Children.Add(mkSang);
+                linhaMov.Children.Add(btnSuprimento);
+                linhaMov.Children.Add(btnSangria);
                 pilha.Children.Add(linhaMov);
 
                 var linha = new Grid();

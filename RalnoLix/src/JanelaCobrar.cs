@@ -39,22 +39,22 @@ namespace RalnoLix
             Title = "Finalizar venda";
             Width = 500; SizeToContent = SizeToContent.Height; ResizeMode = ResizeMode.NoResize; WindowStartupLocation = WindowStartupLocation.CenterOwner; Background = DesignSystem.Superficie;
 
-            var grid = new StackPanel { Margin = new Thickness(24) };
+            var pilha = new StackPanel { Margin = new Thickness(24) };
             var gridTop = new Grid { Margin = new Thickness(0, 0, 0, 16) };
             gridTop.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             gridTop.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             gridTop.Children.Add(new TextBlock { Text = "Finalizar venda", FontSize = 18, FontWeight = FontWeights.SemiBold, Foreground = DesignSystem.Tinta, VerticalAlignment = VerticalAlignment.Center });
             var totalTxt = new TextBlock { Text = DesignSystem.Moeda(total), FontFamily = DesignSystem.FonteMono, FontSize = 22, FontWeight = FontWeights.Bold, Foreground = DesignSystem.Marca };
             Grid.SetColumn(totalTxt, 1); gridTop.Children.Add(totalTxt);
-            grid.Children.Add(gridTop);
+            pilha.Children.Add(gridTop);
 
-            grid.Children.Add(new TextBlock { Text = "Forma de pagamento", FontSize = 12, FontWeight = FontWeights.Medium, Foreground = DesignSystem.Suave, Margin = new Thickness(0, 0, 0, 5) });
+            pilha.Children.Add(new TextBlock { Text = "Forma de pagamento", FontSize = 12, FontWeight = FontWeights.Medium, Foreground = DesignSystem.Suave, Margin = new Thickness(0, 0, 0, 5) });
             _cbForma = new ComboBox { Style = (Style)Application.Current.Resources["ComboEvledor"], Margin = new Thickness(0, 0, 0, 14) };
             foreach (var f in formas) _cbForma.Items.Add(f.Nome);
             int selIdx = formas.FindIndex(f => f.Id == formaId);
             _cbForma.SelectedIndex = selIdx >= 0 ? selIdx : (formas.Count > 0 ? 0 : -1);
             _cbForma.SelectionChanged += (s, e) => AtualizarPainelForma();
-            grid.Children.Add(_cbForma);
+            pilha.Children.Add(_cbForma);
 
             // Painel Dinheiro
             var dinPanel = new StackPanel();
@@ -88,7 +88,7 @@ namespace RalnoLix
             dinPanel.Children.Add(dinBotoes);
             dinPanel.Children.Add(_txtTroco);
             _painelDinheiro = new Border { Background = DesignSystem.Papel, BorderBrush = DesignSystem.Linha, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(14), Margin = new Thickness(0, 0, 0, 14), Child = dinPanel };
-            grid.Children.Add(_painelDinheiro);
+            pilha.Children.Add(_painelDinheiro);
 
             // Painel PIX
             var pixPanel = new StackPanel();
@@ -105,7 +105,7 @@ namespace RalnoLix
             };
             pixPanel.Children.Add(btnCopiarPix);
             _painelPix = new Border { Background = DesignSystem.Papel, BorderBrush = DesignSystem.Linha, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(14), Margin = new Thickness(0, 0, 0, 14), Child = pixPanel };
-            grid.Children.Add(_painelPix);
+            pilha.Children.Add(_painelPix);
 
             // Painel Cartao
             var cartPanel = new StackPanel();
@@ -128,7 +128,7 @@ namespace RalnoLix
             cartPanel.Children.Add(new TextBlock { Text = "Bandeira · Parcelas · NSU do comprovante (opcional)", FontSize = 11, Foreground = DesignSystem.Suave, Margin = new Thickness(0, 5, 0, 0) });
             
             _painelCartao = new Border { Background = DesignSystem.Papel, BorderBrush = DesignSystem.Linha, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(14), Margin = new Thickness(0, 0, 0, 14), Child = cartPanel };
-            grid.Children.Add(_painelCartao);
+            pilha.Children.Add(_painelCartao);
 
             // Modelo, CPF, checkboxes, footer
             var gridModelo = new Grid { Margin = new Thickness(0, 0, 0, 10) };
@@ -136,32 +136,32 @@ namespace RalnoLix
             gridModelo.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) });
             gridModelo.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-            var mPanel = new StackPanel();
-            mPanel.Children.Add(new TextBlock { Text = "Nota fiscal", FontSize = 12, Foreground = DesignSystem.Suave, Margin = new Thickness(0, 0, 0, 4) });
+            var modeloPanel = new StackPanel();
+            modeloPanel.Children.Add(new TextBlock { Text = "Nota fiscal", FontSize = 12, Foreground = DesignSystem.Suave, Margin = new Thickness(0, 0, 0, 4) });
             _cbModelo = new ComboBox { Style = (Style)Application.Current.Resources["ComboEvledor"] };
             _cbModelo.Items.Add("NFC-e (65 · Cupom)"); _cbModelo.Items.Add("NF-e (55 · Completa)");
             _cbModelo.SelectedIndex = 0;
-            mPanel.Children.Add(_cbModelo);
-            Grid.SetColumn(mPanel, 0); gridModelo.Children.Add(mPanel);
+            modeloPanel.Children.Add(_cbModelo);
+            Grid.SetColumn(modeloPanel, 0); gridModelo.Children.Add(modeloPanel);
 
             var cpfPanel = new StackPanel();
             cpfPanel.Children.Add(new TextBlock { Text = "CPF/CNPJ na nota (opcional)", FontSize = 12, Foreground = DesignSystem.Suave, Margin = new Thickness(0, 0, 0, 4) });
             _txtCpf = new TextBox { Style = (Style)Application.Current.Resources["CampoTexto"], FontFamily = DesignSystem.FonteMono, Height = 38, Text = cpf };
             cpfPanel.Children.Add(_txtCpf);
             Grid.SetColumn(cpfPanel, 2); gridModelo.Children.Add(cpfPanel);
-            grid.Children.Add(gridModelo);
+            pilha.Children.Add(gridModelo);
 
             // Printer names that look like virtual printers such as PDF, XPS, OneNote or Fax do
             // not get automatic printing, so the receipt does not open a save dialog on every
             // sale. The cashier can still tick the box by hand.
-            bool isPdf = !string.IsNullOrEmpty(_cfg.Impressora) && Regex.IsMatch(_cfg.Impressora, "PDF|XPS|OneNote|Fax", RegexOptions.IgnoreCase);
+            bool impressoraVirtual = !string.IsNullOrEmpty(_cfg.Impressora) && Regex.IsMatch(_cfg.Impressora, "PDF|XPS|OneNote|Fax", RegexOptions.IgnoreCase);
 
             // Automatic transmission is pre-ticked only when there is a certificate, the local
             // setting allows it, and the session is allowed to emit.
             _chkSefaz = new CheckBox { Style = (Style)Application.Current.Resources["CheckEvledor"], Content = "Transmitir nota automaticamente para a SEFAZ", IsChecked = _sessao.TemCertificado && _cfg.EmitirAutomatico && _sessao.PodeEmitir };
-            _chkImprimir = new CheckBox { Style = (Style)Application.Current.Resources["CheckEvledor"], Content = "Imprimir cupom térmico (" + (string.IsNullOrEmpty(_cfg.Impressora) ? "não configurada" : _cfg.Impressora) + ")", IsChecked = _cfg.ImprimirAutomatico && !string.IsNullOrEmpty(_cfg.Impressora) && !isPdf, Margin = new Thickness(0, 4, 0, 16) };
-            grid.Children.Add(_chkSefaz);
-            grid.Children.Add(_chkImprimir);
+            _chkImprimir = new CheckBox { Style = (Style)Application.Current.Resources["CheckEvledor"], Content = "Imprimir cupom térmico (" + (string.IsNullOrEmpty(_cfg.Impressora) ? "não configurada" : _cfg.Impressora) + ")", IsChecked = _cfg.ImprimirAutomatico && !string.IsNullOrEmpty(_cfg.Impressora) && !impressoraVirtual, Margin = new Thickness(0, 4, 0, 16) };
+            pilha.Children.Add(_chkSefaz);
+            pilha.Children.Add(_chkImprimir);
 
             var footer = new Grid();
             footer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -178,8 +178,8 @@ namespace RalnoLix
             Closing += (s, e) => e.Cancel = !_btnConfirmar.IsEnabled && !Concluida;
             Grid.SetColumn(_btnConfirmar, 2); footer.Children.Add(_btnConfirmar);
 
-            grid.Children.Add(footer);
-            Content = grid;
+            pilha.Children.Add(footer);
+            Content = pilha;
             AtualizarPainelForma();
         }
 
@@ -239,7 +239,7 @@ namespace RalnoLix
             {
                 try
                 {
-                    var v = new
+                    var venda = new
                     {
                         empresaId = _sessao.EmpresaId,
                         caixaId = _caixaId > 0 ? (int?)_caixaId : null,
@@ -261,7 +261,7 @@ namespace RalnoLix
                         }
                     };
 
-                    var resp = ApiEvledor.Requisitar("POST", "/api/pdv/app/venda", v, _sessao.AccessToken, _sessao.EmpresaId);
+                    var resp = ApiEvledor.Requisitar("POST", "/api/pdv/app/venda", venda, _sessao.AccessToken, _sessao.EmpresaId);
                     // Any reply without ok=true becomes an exception. The catch below then
                     // re-enables the button, so the cashier can retry or go back.
                     if (!ApiEvledor.Bool(resp, "ok", false)) throw new Exception(ApiEvledor.Str(resp, "erro", "Falha ao concluir venda."));

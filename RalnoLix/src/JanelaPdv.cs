@@ -388,9 +388,9 @@ namespace RalnoLix
             Grid gridDesconto = new Grid { Margin = new Thickness(0, 0, 0, 12) };
             gridDesconto.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             gridDesconto.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            Button lblDesconto = new Button { Content = "+ Desconto (F8)", Background = Brushes.Transparent, BorderThickness = new Thickness(0), Foreground = DesignSystem.Marca, FontSize = 12, FontWeight = FontWeights.SemiBold, Cursor = Cursors.Hand, HorizontalAlignment = HorizontalAlignment.Left, Padding = new Thickness(0) };
-            lblDesconto.Click += delegate { PedirDesconto(); };
-            gridDesconto.Children.Add(lblDesconto);
+            Button btnDesconto = new Button { Content = "+ Desconto (F8)", Background = Brushes.Transparent, BorderThickness = new Thickness(0), Foreground = DesignSystem.Marca, FontSize = 12, FontWeight = FontWeights.SemiBold, Cursor = Cursors.Hand, HorizontalAlignment = HorizontalAlignment.Left, Padding = new Thickness(0) };
+            btnDesconto.Click += delegate { PedirDesconto(); };
+            gridDesconto.Children.Add(btnDesconto);
             _txtDesconto = new TextBlock { Text = "R$ 0,00", FontFamily = DesignSystem.FonteMono, FontSize = 12, Foreground = DesignSystem.Ok };
             Grid.SetColumn(_txtDesconto, 1);
             gridDesconto.Children.Add(_txtDesconto);
@@ -682,7 +682,7 @@ namespace RalnoLix
             {
                 // Leading zeros are stripped, so "00123" looks up SKU or EAN "123". An all-zero
                 // code gives an empty term.
-                string pluP = termo.Substring(1, 5).TrimStart('0');
+                string plu = termo.Substring(1, 5).TrimStart('0');
                 // The five digits are always numeric here, given the regex. In "peso" mode 01500
                 // becomes 1.5 kg; in any other mode it becomes a price of R$ 15,00.
                 decimal valor = decimal.Parse(termo.Substring(6, 5));
@@ -690,7 +690,7 @@ namespace RalnoLix
                 else precoBalanca = valor / 100;
                 // Runs after the value is read. In "peso" mode this also replaces any "N*"
                 // quantity prefix.
-                termo = pluP;
+                termo = plu;
             }
 
             string low = termo.ToLowerInvariant();
