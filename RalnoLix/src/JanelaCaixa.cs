@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -48,17 +49,11 @@ namespace RalnoLix
                     // caixaId stays 0 if the response has no "caixa" map. Later movements and
                     // the close send a null caixaId whenever it is 0.
                     int caixaId = 0;
-                    try
-                    {
-                        // The action is selected by the "acao" field. The same endpoint handles
-                        // abrir, suprimento, sangria and fechar.
-                        var resp = ApiEvledor.Requisitar("POST", "/api/pdv/app/caixa", new { acao = "abrir", empresaId = sessao.EmpresaId, pcNome = Environment.MachineName, versao = "1.2.0", fundoTroco = fundo }, sessao.AccessToken, sessao.EmpresaId);
-                        if (!ApiEvledor.Bool(resp, "ok")) throw new Exception(ApiEvledor.Str(resp, "erro", "Falha ao abrir o caixa."));
-                        var c = ApiEvledor.Mapa(resp, "caixa");
-                        if (c != null) caixaId = ApiEvledor.Int(c, "id");
-                    }
-                    // A failed call is shown and leaves the shift closed, with the window open.
-                    catch (Exception ex) { MessageBox.Show(this, ex.Message, "Caixa"); return; }
+                    // A failed call leaves the shift closed, with the window open.
+                    var resp = EnviarAcao(sessao, new { acao = "abrir", empresaId = sessao.EmpresaId, pcNome = Environment.MachineName, versao = "1.2.0", fundoTroco = fundo }, "Falha ao abrir o caixa.");
+                    if (resp == null) return;
+                    var c = ApiEvledor.Mapa(resp, "caixa");
+                    if (c != null) caixaId = ApiEvledor.Int(c, "id");
                     // Only these fields are set, so every total starts at its default.
                     TurnoAtualizado = new TurnoLocal { CaixaId = caixaId, Aberto = true, FundoInicial = fundo, AbertoEm = DateTime.Now.ToString("dd/MM/yyyy HH:mm") };
                     DialogResult = true;
@@ -111,15 +106,10 @@ namespace RalnoLix
                     // becomes 50.5.
                     if (decimal.TryParse(txtVal.Text.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out v) && v > 0)
                     {
-                        // A failed call is shown and changes nothing locally, with the window
-                        // open. `atual` is the same object assigned to TurnoAtualizado in the
-                        // constructor, so the caller sees the change through that property.
-                        try
-                        {
-                            var resp = ApiEvledor.Requisitar("POST", "/api/pdv/app/caixa", new { acao = "suprimento", empresaId = sessao.EmpresaId, caixaId = atual.CaixaId > 0 ? (int?)atual.CaixaId : null, valor = v }, sessao.AccessToken, sessao.EmpresaId);
-                            if (!ApiEvledor.Bool(resp, "ok")) throw new Exception(ApiEvledor.Str(resp, "erro", "Falha ao lançar o suprimento."));
-                        }
-                        catch (Exception ex) { MessageBox.Show(this, ex.Message, "Caixa"); return; }
+                        // A failed call changes nothing locally, with the window open. `atual`
+                        // is the same object assigned to TurnoAtualizado in the constructor, so
+                        // the caller sees the change through that property.
+                        if (EnviarAcao(sessao, new { acao = "suprimento", empresaId = sessao.EmpresaId, caixaId = atual.CaixaId > 0 ? (int?)atual.CaixaId : null, valor = v }, "Falha ao lançar o suprimento.") == null) return;
                         // SaldoAtual is not recalculated here. The summary box is built once, so
                         // this dialog closes after each movement rather than refreshing it.
                         atual.TotalSuprimentos += v;
@@ -135,12 +125,7 @@ namespace RalnoLix
                     {
                         // This mirrors the supply case with "sangria": the same validation, the
                         // same null caixaId when it is 0, and a failed call changes nothing.
-                        try
-                        {
-                            var resp = ApiEvledor.Requisitar("POST", "/api/pdv/app/caixa", new { acao = "sangria", empresaId = sessao.EmpresaId, caixaId = atual.CaixaId > 0 ? (int?)atual.CaixaId : null, valor = v }, sessao.AccessToken, sessao.EmpresaId);
-                            if (!ApiEvledor.Bool(resp, "ok")) throw new Exception(ApiEvledor.Str(resp, "erro", "Falha ao lançar a sangria."));
-                        }
-                        catch (Exception ex) { MessageBox.Show(this, ex.Message, "Caixa"); return; }
+                        if (EnviarAcao(sessao, new { acao = "sangria", empresaId = sessao.EmpresaId, caixaId = atual.CaixaId > 0 ? (int?)atual.CaixaId : null, valor = v }, "Falha ao lançar a sangria.") == null) return;
                         atual.TotalSangrias += v;
                         DialogResult = true; Close();
                     }
@@ -162,13 +147,8 @@ namespace RalnoLix
                     // changing the shift.
                     var r = MessageBox.Show(this, "Fechar turno com saldo " + DesignSystem.Moeda(atual.SaldoAtual) + "?", "Fechar caixa", MessageBoxButton.YesNo);
                     if (r != MessageBoxResult.Yes) return;
-                    try
-                    {
-                        var resp = ApiEvledor.Requisitar("POST", "/api/pdv/app/caixa", new { acao = "fechar", empresaId = sessao.EmpresaId, caixaId = atual.CaixaId > 0 ? (int?)atual.CaixaId : null }, sessao.AccessToken, sessao.EmpresaId);
-                        if (!ApiEvledor.Bool(resp, "ok")) throw new Exception(ApiEvledor.Str(resp, "erro", "Falha ao fechar o caixa."));
-                    }
-                    // A failed call is shown and keeps the shift open, with its totals.
-                    catch (Exception ex) { MessageBox.Show(this, ex.Message, "Caixa"); return; }
+                    // A failed call keeps the shift open, with its totals.
+                    if (EnviarAcao(sessao, new { acao = "fechar", empresaId = sessao.EmpresaId, caixaId = atual.CaixaId > 0 ? (int?)atual.CaixaId : null }, "Falha ao fechar o caixa.") == null) return;
                     // A fresh closed shift replaces the old one, so all totals and the CaixaId are
                     // discarded locally once the server has closed the register.
                     TurnoAtualizado = new TurnoLocal { Aberto = false };
@@ -184,6 +164,22 @@ namespace RalnoLix
                 pilha.Children.Add(linha);
             }
             Content = pilha;
+        }
+
+        /// <summary>
+        /// Posts one register action; the "acao" field selects it, as the same endpoint handles
+        /// abrir, suprimento, sangria and fechar. A call that fails or a reply without ok is shown
+        /// and gives null.
+        /// </summary>
+        private Dictionary<string, object> EnviarAcao(SessaoPdv sessao, object corpo, string falha)
+        {
+            try
+            {
+                var resp = ApiEvledor.Requisitar("POST", "/api/pdv/app/caixa", corpo, sessao.AccessToken, sessao.EmpresaId);
+                if (!ApiEvledor.Bool(resp, "ok")) throw new Exception(ApiEvledor.Str(resp, "erro", falha));
+                return resp;
+            }
+            catch (Exception ex) { MessageBox.Show(this, ex.Message, "Caixa"); return null; }
         }
     }
 }

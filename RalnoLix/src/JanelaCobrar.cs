@@ -193,13 +193,20 @@ namespace RalnoLix
             // Each payment method is matched either by its fiscal code or by a word in its type or
             // name. More than one panel can show at once, for example a method named "Cartão PIX".
             // If nothing matches, all three panels are hidden.
-            bool ehDinheiro = f.CodigoFiscal == "01" || tipo.Contains("dinheiro");
+            bool ehDinheiro = EhDinheiro(f);
             bool ehPix = f.CodigoFiscal == "17" || tipo.Contains("pix");
             bool ehCartao = f.CodigoFiscal == "03" || f.CodigoFiscal == "04" || tipo.Contains("cart");
 
             _painelDinheiro.Visibility = ehDinheiro ? Visibility.Visible : Visibility.Collapsed;
             _painelPix.Visibility = ehPix ? Visibility.Visible : Visibility.Collapsed;
             _painelCartao.Visibility = ehCartao ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        // Cash is told by its fiscal code or by "dinheiro" in the method's type or name; the
+        // panel and the cash drawer both go by this.
+        private static bool EhDinheiro(FormaItem f)
+        {
+            return f.CodigoFiscal == "01" || (f.Tipo + " " + f.Nome).ToLowerInvariant().Contains("dinheiro");
         }
 
         private void Confirmar()
@@ -278,7 +285,7 @@ namespace RalnoLix
                     decimal troco = ApiEvledor.Dec(resp, "troco", 0);
 
                     // Gaveta
-                    bool ehDinheiro = forma.CodigoFiscal == "01" || (forma.Tipo + " " + forma.Nome).ToLowerInvariant().Contains("dinheiro");
+                    bool ehDinheiro = EhDinheiro(forma);
                     // The cash drawer opens at most once. When a receipt is printed, the drawer
                     // kick goes with the print job through the last argument. Only when nothing is
                     // printed is AbrirGaveta called on its own. Printer or drawer errors are
